@@ -10,6 +10,7 @@ using Audio = MovieStudio.Interop.Profile.Audio;
 using Cursors = System.Windows.Input.Cursors;
 using UserControl = System.Windows.Controls.UserControl;
 using Video = MovieStudio.Interop.Profile.Video;
+using MediaFormat = MovieStudio.Interop.Profile.MediaFormat;
 
 namespace VideoConverter
 {
@@ -25,7 +26,7 @@ namespace VideoConverter
 
             public OverviewPanelDataContext()
             {
-                // The quality slider starts at 1. Nothing in this panel changes it afterwards.
+                // The quality slider starts at 1; the panel's slider changes it afterwards.
                 m_fQualitySlider = 1;
             }
 
@@ -128,8 +129,8 @@ namespace VideoConverter
 
             //formats with multiple profiles, like gaming and devices have a single entry in formats list
             //at least in this combination of panels the profile selection from app_info should be used for this panel
-            if(rawMediaFormat.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.msmFormatSubTypeGaming ||
-                rawMediaFormat.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.msmFormatSubTypeDevices)
+            if(rawMediaFormat.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_GAMING ||
+                rawMediaFormat.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_DEVICE)
             {
                 // Here the name and icon come from the selected profile, and the codecs come from
                 // the profile at that stored index. This assumes Profile is not null whenever a

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Ash_Inet2.Interop;
 using Common.Logging.Classes;
 using Common.Logging.Interfaces;
 using Portal;
@@ -12,10 +11,11 @@ using Portal.Dailymotion;
 using Portal.Youtube;
 using Youtube = Portal.Youtube.Youtube;
 using Dailymotion = Portal.Dailymotion.Dailymotion;
+using MediaFormat = VideoConverter.Classes.MediaFormat;
 using VideoConverter.Classes;
 using Ash_Lang2.Interop;
 using MovieStudio.Interop.Profile;
-using VideoConverter.Enumerations.Categories;
+using static VideoConverter.Enumerations.Categories;
 
 namespace VideoConverter
 {
@@ -126,14 +126,14 @@ namespace VideoConverter
         /// <summary>
         /// in some cases multiples categories display the very same format types, but only one is valid for a given mediaFormatSubType
         /// </summary>
-        private bool IsSameCategory(Category category, MediaFormat.MediaFormatSubTypeEnum subType)
+        private bool IsSameCategory(Category category, MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum subType)
         {
-            return  (category == Category.msb_Convert && subType == MediaFormat.MediaFormatSubTypeEnum.msmFormatSubTypeConvert) ||
-                    (category == Category.msb_DVD_BluRay && (subType == MediaFormat.MediaFormatSubTypeEnum.msmFormatSubTypeDVD || subType == MediaFormat.MediaFormatSubTypeEnum.msmFormatSubTypeBluRay)) ||
-                    (category == Category.msb_Devices && subType == MediaFormat.MediaFormatSubTypeEnum.msmFormatSubTypeDevices) ||
-                    (category == Category.msb_Upload && subType == MediaFormat.MediaFormatSubTypeEnum.msmFormatSubTypeUpload) ||
-                    (category == Category.msb_Gaming && subType == MediaFormat.MediaFormatSubTypeEnum.msmFormatSubTypeGaming) ||
-                    (category == Category.msb_AudioConvert && subType == MediaFormat.MediaFormatSubTypeEnum.msmFormatSubTypeAudioConvert);
+            return  (category == Category.msb_Convert && subType == MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_CONVERT) ||
+                    (category == Category.msb_DVD_BluRay && (subType == MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_DVD || subType == MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_BLU_RAY)) ||
+                    (category == Category.msb_Devices && subType == MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_DEVICE) ||
+                    (category == Category.msb_Upload && subType == MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_ONLINE_UPLOAD) ||
+                    (category == Category.msb_Gaming && subType == MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_GAMING) ||
+                    (category == Category.msb_AudioConvert && subType == MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_AUDIO_CONVERT);
                     
         }
 
@@ -143,7 +143,7 @@ namespace VideoConverter
         /// </summary>
         private void SelectCurrentProfile()
         {
-            MediaFormat rawFormatObject = AppInfo.Instance.MsbObject.Format;
+            MovieStudio.Interop.Profile.MediaFormat rawFormatObject = AppInfo.Instance.MsbObject.Format;
 
             if (rawFormatObject == null)
             {
@@ -290,7 +290,7 @@ namespace VideoConverter
                 if (FormatListView.SelectedItem == null)
                 {
                     // we might have only a format, try to select a linked format
-                    MediaFormat oFormat = AppInfo.Instance.MsbObject.Format;
+                    MovieStudio.Interop.Profile.MediaFormat oFormat = AppInfo.Instance.MsbObject.Format;
                     if (oFormat != null)
                     {
                         foreach (MediaFormat format in availableFormats)
@@ -332,10 +332,10 @@ namespace VideoConverter
                 throw new Exception("unknown portal string: youtube");
             }
 
-            portal.SetParam(Portal.Types.Param.PP_OAUTH_SCOPE, GlobalDefines.YOUTUBE_OAUTH_SCOPE);
-            portal.SetParam(Portal.Types.Param.PP_CLIENT_ID, GlobalDefines.YOUTUBE_CLIENT_ID);
-            portal.SetParam(Portal.Types.Param.PP_CLIENT_SECRET, GlobalDefines.YOUTUBE_CLIENT_SECRET);
-            portal.SetParam(Portal.Types.Param.PP_CALLBACK_URI, GlobalDefines.YOUTUBE_CALLBACK_URI);
+            portal.SetParam(Portal.Types.Param.OAUTH_USER_SCOPE, GlobalDefines.YOUTUBE_OAUTH_SCOPE);
+            portal.SetParam(Portal.Types.Param.OAUTH_CLIENT_ID, GlobalDefines.YOUTUBE_CLIENT_ID);
+            portal.SetParam(Portal.Types.Param.OAUTH_CLIENT_SECRET, GlobalDefines.YOUTUBE_CLIENT_SECRET);
+            portal.SetParam(Portal.Types.Param.OREDIRECT_URL, GlobalDefines.YOUTUBE_CALLBACK_URI);
 
             return portal.Login(IntPtr.Zero);
         }
@@ -349,10 +349,10 @@ namespace VideoConverter
                 throw new Exception("unknown portal string: dailymotion");
             }
 
-            portal.SetParam(Portal.Types.Param.PP_OAUTH_SCOPE, GlobalDefines.DAILYMOTION_OAUTH_SCOPE);
-            portal.SetParam(Portal.Types.Param.PP_CLIENT_ID, GlobalDefines.DAILYMOTION_CLIENT_ID);
-            portal.SetParam(Portal.Types.Param.PP_CLIENT_SECRET, GlobalDefines.DAILYMOTION_CLIENT_SECRET);
-            portal.SetParam(Portal.Types.Param.PP_CALLBACK_URI, GlobalDefines.DAILYMOTION_CALLBACK_URI);
+            portal.SetParam(Portal.Types.Param.OAUTH_USER_SCOPE, GlobalDefines.DAILYMOTION_OAUTH_SCOPE);
+            portal.SetParam(Portal.Types.Param.OAUTH_CLIENT_ID, GlobalDefines.DAILYMOTION_CLIENT_ID);
+            portal.SetParam(Portal.Types.Param.OAUTH_CLIENT_SECRET, GlobalDefines.DAILYMOTION_CLIENT_SECRET);
+            portal.SetParam(Portal.Types.Param.OREDIRECT_URL, GlobalDefines.DAILYMOTION_CALLBACK_URI);
 
             return portal.Login(IntPtr.Zero);
         }
@@ -451,6 +451,16 @@ namespace VideoConverter
             m_bInUpdate = true;
             FormatListView.SelectedItem = null;
             m_bInUpdate = false;
+        }
+
+        /// <summary>
+        /// The star's own toggle is empty, so its click flips the entry's favourite here; the
+        /// star follows through its binding.
+        /// </summary>
+        private void FavoriteButton_Click(object sender, RoutedEventArgs e)
+        {
+            MediaFormat format = (MediaFormat)((FrameworkElement)sender).DataContext;
+            format.Favorite = !format.Favorite;
         }
     }
 }

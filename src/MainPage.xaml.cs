@@ -29,6 +29,7 @@ using Button = System.Windows.Controls.Button;
 using FlowDirection = System.Windows.FlowDirection;
 using Path = System.IO.Path;
 using Uri = Peru.Uri;
+using MediaFormat = MovieStudio.Interop.Profile.MediaFormat;
 using UserControl = System.Windows.Controls.UserControl;
 
 namespace VideoConverter
@@ -930,7 +931,7 @@ namespace VideoConverter
             // Show CUDA logo if 
             // 1) is H.265
             // 2) NvEncSupport is supported
-            if (video.VideoType == Video.VideoTypeEnum.VIDEOTYPE_H265 &&
+            if (video.VideoType == Video.VideoTypeEnum.msmH265 &&
                 Moviestudio.Instance.NvEncSupport == MovieStudioNvEncSupport.TRUE)
             {
                 cudaLogoBorder.Visibility = Visibility.Visible;
@@ -940,8 +941,8 @@ namespace VideoConverter
             // Show Intel logo if Intel encoding is supported and the CUDA logo is not shown
             if (Moviestudio.Instance.IntelEncSupport == MovieStudioNvEncSupport.TRUE && Visibility.Visible != cudaLogoBorder.Visibility )
             {
-                if (video.VideoType == Video.VideoTypeEnum.VIDEOTYPE_H265 ||
-                    video.VideoType == Video.VideoTypeEnum.VIDEOTYPE_H264)
+                if (video.VideoType == Video.VideoTypeEnum.msmH265 ||
+                    video.VideoType == Video.VideoTypeEnum.msmH264)
                 {
                     intelLogoBorder.Visibility = Visibility.Visible;
                     intelLogoBorder.BeginStoryboard((Storyboard)Resources["fadeIn"]); // fadeIn is defined in UserControl.Resources
@@ -1023,7 +1024,7 @@ namespace VideoConverter
             // Audio formats: size = duration × bitrate / 8 / 1024 in MB, with the bitrate in Kbit
             // as labelled. Example: 240 s at 192 Kbit gives 46080 / 8 / 1024 = 5.6, truncated to 5
             // MB. The minimum shown is 1 MB.
-            if (mediaFormat.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.AUDIO)
+            if (mediaFormat.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_AUDIO_CONVERT)
             {
                 foreach (var movieItem in m_movieItems)
                 {
@@ -1252,13 +1253,15 @@ namespace VideoConverter
         {
             m_progressList = null;
 
-            // A project is built only for these format subtypes. For any other subtype
-            // m_progressList stays null, and the "No movie added" message is shown.
-            if (AppInfo.Instance.MsbObject.Format.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.DVD ||
-                AppInfo.Instance.MsbObject.Format.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.AUDIO ||
-                AppInfo.Instance.MsbObject.Format.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.WAV ||
-                AppInfo.Instance.MsbObject.Format.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.BD ||
-                AppInfo.Instance.MsbObject.Format.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.HD)
+            // A project is built for every subtype the format page offers; online upload formats
+            // convert and then upload to the portal the format names.
+            if (AppInfo.Instance.MsbObject.Format.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_DVD ||
+                AppInfo.Instance.MsbObject.Format.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_AUDIO_CONVERT ||
+                AppInfo.Instance.MsbObject.Format.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_CONVERT ||
+                AppInfo.Instance.MsbObject.Format.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_BLU_RAY ||
+                AppInfo.Instance.MsbObject.Format.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_DEVICE ||
+                AppInfo.Instance.MsbObject.Format.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_GAMING ||
+                AppInfo.Instance.MsbObject.Format.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_ONLINE_UPLOAD)
             {
                 AppInfo.Instance.MsbObject.MovieItemList.Clear();
                 foreach (var movieItem in m_movieItems)
@@ -1275,7 +1278,7 @@ namespace VideoConverter
                 // profile 0.
                 var qualityIndex = -1;
 
-                if (AppInfo.Instance.MsbObject.Format.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.AUDIO)
+                if (AppInfo.Instance.MsbObject.Format.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_AUDIO_CONVERT)
                 {
                     using var profile = AppInfo.Instance.MsbObject.Format.GetProfile(0);
                     using var audio = profile.Audio;
@@ -1285,6 +1288,15 @@ namespace VideoConverter
                 if (AppInfo.Instance.MsbObject.MovieItemList.Any())
                 {
                     m_progressList = new ObservableCollection<IProgressBaseItem>();
+                    if (AppInfo.Instance.MsbObject.Format.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_ONLINE_UPLOAD)
+                    {
+                        var uploadProject = new ProgressUploadProject(AppInfo.Instance.MsbObject.Format.TextId, AppInfo.Instance.MsbObject.MovieItemList,
+                                                                      m_progressList, AppInfo.Instance.MsbObject.Profile, AppInfo.Instance.MsbObject.TargetUri);
+                        uploadProject.IsProgressAbort += project_IsProgressAbort;
+                        m_progressProject = uploadProject;
+                    }
+                    else
+                    {
                     var project = new ProgressVideoEncoderProject(
                         AppInfo.Instance.MsbObject.MovieItemList,
                         m_progressList,
@@ -1297,6 +1309,7 @@ namespace VideoConverter
                     );
                     project.IsProgressAbort += project_IsProgressAbort;
                     m_progressProject = project;
+                    }
                 }
             }
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.Collections.Generic;
 using System.Linq;
-using VideoConverter.Enumerations.Categories;
+using static VideoConverter.Enumerations.Categories;
 using MovieStudio.Interop.Profile;
 
 namespace VideoConverter.Classes

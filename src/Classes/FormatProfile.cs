@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 using Ash_Lang2.Interop;
-using VideoConverter.Enumerations.Categories;
+using static VideoConverter.Enumerations.Categories;
 using MovieStudio.Interop.Profile;
 
 namespace VideoConverter.Classes

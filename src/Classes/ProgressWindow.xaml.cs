@@ -10,20 +10,15 @@ using System.Windows.Threading;
 using System.IO;
 using System.ComponentModel;
 using System.Collections.ObjectModel;
-using Common.Logging;
 using Common.Logging.Classes;
 using Common.Logging.Interfaces;
 using MovieStudio.Interop;
 using MovieStudio.Interop.Profile;
 using Peru;
-using Peru.Interfaces;
 using Portal.Types;
 using VideoConverter;
 using VideoConverter.Enumerations;
 using VideoConverter.Interfaces;
-using VideoConverter.TypeWrappers;
-using VideoConverter.Types;
-using MovieStudio.Comm;
 
 namespace VideoConverter.Classes
 {
@@ -338,7 +333,7 @@ namespace VideoConverter.Classes
         public ProgressVideoEncoderProject(
                                             ObservableCollection<MovieItem> movieItems,
                                             ObservableCollection<IProgressBaseItem> progressList,
-                                            MediaFormat format,
+                                            MovieStudio.Interop.Profile.MediaFormat format,
                                             FormatProfile profile,
                                             Peru.Uri targetUri,
                                             int nSelectedAudioQuality,
@@ -357,7 +352,7 @@ namespace VideoConverter.Classes
                 if (profile == null)
                 {
                     int nProfile;
-                    if (format.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.mfst_GIF)
+                    if (format.MediaFormatSubType == MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_GIF)
                     {
                         // Only one profile
                         nProfile = 0;
@@ -392,7 +387,7 @@ namespace VideoConverter.Classes
                     if (itemProfile == null)
                     {
                         int nProfile;
-                        if (format.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.mfst_GIF)
+                        if (format.MediaFormatSubType == MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_GIF)
                         {
                             // Only one profile
                             nProfile = 0;
@@ -621,7 +616,7 @@ namespace VideoConverter.Classes
         private void initExtensions()
         {
             m_aValidExtensions = new List<string>();
-            using (var extensions = Moviestudio.Instance.GetFileExtensions(Filetypes.Image))
+            using (var extensions = Moviestudio.Instance.GetFileExtensions(Filetypes.FILETYPE_IMAGE))
             {
                 foreach (var extension in extensions)
                 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using VideoConverter.Enumerations.Categories;
+using static VideoConverter.Enumerations.Categories;
 using MovieStudio.Interop.Profile;
 using System.Windows;
 

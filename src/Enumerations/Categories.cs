@@ -33,20 +33,20 @@ namespace VideoConverter.Enumerations
         {
             switch (type)
             {
-                case MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.eMUFSNone:
+                case MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_NONE:
                     return Category.msb_None;
-                case MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.eMUFSCONVERT:
+                case MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_CONVERT:
                     return Category.msb_Convert;
-                case MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.eMUFSUPLOAD:
+                case MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_ONLINE_UPLOAD:
                     return Category.msb_Upload;
-                case MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.eMUFSBURN_DVD:
-                case MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.eMUFSBURN_BLURAY:
+                case MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_DVD:
+                case MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_BLU_RAY:
                     return Category.msb_DVD_BluRay;
-                case MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.eMUFSBURN_DEVICE:
+                case MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_DEVICE:
                     return Category.msb_Devices;
-                case MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.eMUFSCONVERT_AUDIO:
+                case MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_AUDIO_CONVERT:
                     return Category.msb_AudioConvert;
-                case MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.eMUFSGAMING:
+                case MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.SUBTYPE_MEDIA_FORMAT_GAMING:
                     return Category.msb_Gaming;
                 default:
 			        throw new ArgumentOutOfRangeException("type", type, null);
