@@ -27,20 +27,6 @@ namespace VideoConverter.Classes
             ItemsSource = m_profiles;
         }
 
-        #region Properties
-
-        public MovieStudio.Interop.Profile.MediaFormat Format
-        {
-            get { return m_format; }
-        }
-
-        public Category Category
-        {
-            get { return m_category; }
-        }
-
-        #endregion Properties
-
         #region Methods
 
         /// <summary>
