@@ -8,9 +8,6 @@ namespace VideoConverter
     {
         exitprogram,
         language,
-        helpabout,
-
-        // The help menu's problem report, which the main window sends itself.
-        ainetproblemreport = GlobalDefines.ainetprefix + 17
+        helpabout
     }
 }
