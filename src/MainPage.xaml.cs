@@ -1297,18 +1297,18 @@ namespace VideoConverter
                     }
                     else
                     {
-                    var project = new ProgressVideoEncoderProject(
-                        AppInfo.Instance.MsbObject.MovieItemList,
-                        m_progressList,
-                        AppInfo.Instance.MsbObject.Format,
-                        AppInfo.Instance.MsbObject.Profile,
-                        AppInfo.Instance.MsbObject.TargetUri,
-                        qualityIndex,
-                        CreateSingleFileCheckBox.IsChecked == true,
-                        FormatPanel.Data.QualitySlider
-                    );
-                    project.IsProgressAbort += project_IsProgressAbort;
-                    m_progressProject = project;
+                        var project = new ProgressVideoEncoderProject(
+                            AppInfo.Instance.MsbObject.MovieItemList,
+                            m_progressList,
+                            AppInfo.Instance.MsbObject.Format,
+                            AppInfo.Instance.MsbObject.Profile,
+                            AppInfo.Instance.MsbObject.TargetUri,
+                            qualityIndex,
+                            CreateSingleFileCheckBox.IsChecked == true,
+                            FormatPanel.Data.QualitySlider
+                        );
+                        project.IsProgressAbort += project_IsProgressAbort;
+                        m_progressProject = project;
                     }
                 }
             }

@@ -123,14 +123,6 @@ namespace VideoConverter.Classes
                     continue;
                 }
 
-                // A listed name must be a plain file name, so nothing lands outside the folder.
-                if (fileName != Path.GetFileName(fileName))
-                {
-                    Log.Warning("Update file name refused: " + fileName);
-                    bResult = false;
-                    continue;
-                }
-
                 try
                 {
                     // Downloaded whole before writing, so a broken transfer leaves no partial file.

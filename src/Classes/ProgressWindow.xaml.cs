@@ -210,7 +210,9 @@ namespace VideoConverter.Classes
             {
                 if (progressItem.HasError)
                 {
-                    Ash_Inet.Ash_Inet2.ainet_CrashReportSend(AppInfo.Instance.MainWindow.AshInetInteropWindow.EnsureHandle());
+                    // The window handle can only be read on the UI thread.
+                    Application.Current.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+                        Ash_Inet.Ash_Inet2.ainet_CrashReportSend(AppInfo.Instance.MainWindow.AshInetInteropWindow.EnsureHandle())));
                     break;
                 }
             }

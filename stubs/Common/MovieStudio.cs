@@ -87,8 +87,9 @@ namespace MovieStudio.Interop
 
         private static readonly Moviestudio s_instance = new Moviestudio();
 
-        private string m_sRegistryKey;
-        private string m_sLanguageId;
+        // The program reads the language before InitGUI names its key, so the engine keeps its
+        // values under a key known from the start.
+        private readonly string m_sRegistryKey = "Software\\" + (System.Reflection.Assembly.GetEntryAssembly() ?? typeof(Moviestudio).Assembly).GetName().Name;
         private ILog m_log;
 
         #endregion Members
@@ -177,15 +178,15 @@ namespace MovieStudio.Interop
             StopBlockScreensaver();
         }
 
+        /// <summary>
+        /// The stand-in has no screens of its own to set up.
+        /// </summary>
         public void InitGUI(string appName, string productNumber, string updateVersion, bool bBoxed, string registryKey, string languageId)
         {
-            m_sRegistryKey = registryKey;
-            m_sLanguageId = languageId;
         }
 
         public void SetCurrentLanguage(string languageId)
         {
-            m_sLanguageId = languageId;
         }
 
         /// <summary>
@@ -211,13 +212,13 @@ namespace MovieStudio.Interop
         #region Settings
 
         /// <summary>
-        /// Reads HKEY_CURRENT_USER\&lt;registry key of InitGUI&gt;; a missing value or an unreadable
+        /// Reads HKEY_CURRENT_USER\Software\&lt;program&gt;; a missing value or an unreadable
         /// registry gives the default.
         /// </summary>
         public string LoadString(string name, string defaultValue)
         {
             // Registry.CurrentUser is null where there is no registry (not Windows)
-            if (string.IsNullOrEmpty(m_sRegistryKey) || Registry.CurrentUser == null)
+            if (Registry.CurrentUser == null)
             {
                 return defaultValue;
             }
@@ -241,7 +242,7 @@ namespace MovieStudio.Interop
         /// </summary>
         public void StoreString(string name, string value)
         {
-            if (string.IsNullOrEmpty(m_sRegistryKey) || Registry.CurrentUser == null)
+            if (Registry.CurrentUser == null)
             {
                 return;
             }
@@ -1147,12 +1148,12 @@ namespace MovieStudio.Interop.Profile
         /// <summary>
         /// kbit/s at quality 0.
         /// </summary>
-        public int MinBitrate { get; private set; }
+        internal int MinBitrate { get; private set; }
 
         /// <summary>
         /// kbit/s at quality 1.
         /// </summary>
-        public int MaxBitrate { get; private set; }
+        internal int MaxBitrate { get; private set; }
 
         public void Dispose()
         {
@@ -1189,7 +1190,7 @@ namespace MovieStudio.Interop.Profile
 
         public AudioTypeEnum AudioType { get; private set; }
 
-        public int Channels { get; private set; }
+        internal int Channels { get; private set; }
 
         /// <summary>
         /// The qualities, lowest kbit/s first as the profile file lists them.
@@ -1227,7 +1228,8 @@ namespace MovieStudio.Interop.Profile
     }
 
     /// <summary>
-    /// The picture a profile writes for a source of the given shape.
+    /// The picture a profile writes for a source of the given shape; the profile's frame is fixed,
+    /// so the shape changes only the bars, not the bitrate.
     /// </summary>
     public class VideoAspect : IDisposable
     {
@@ -1235,10 +1237,7 @@ namespace MovieStudio.Interop.Profile
         public VideoAspect(Video video, bool is169)
         {
             Video = video;
-            Is169 = is169;
         }
-
-        public bool Is169 { get; private set; }
 
         internal Video Video { get; private set; }
 
@@ -1357,8 +1356,13 @@ namespace MovieStudio.Interop.Video
                 sarNum = sarDen = 1;
             }
             // ffmpeg turns pictures by the rotation the file carries, so the size turns as well
-            double rotation = Math.Abs(probe.StreamNumber(index, "side_data_list.side_data.0.rotation")) +
-                              Math.Abs(probe.StreamNumber(index, "tags.rotate"));
+            // (the side data where there is any, else the older rotate tag)
+            double rotation = probe.StreamNumber(index, "side_data_list.side_data.0.rotation");
+            if (rotation == 0)
+            {
+                rotation = probe.StreamNumber(index, "tags.rotate");
+            }
+            rotation = Math.Abs(rotation);
             if ((int)Math.Round(rotation) % 180 == 90)
             {
                 int swap = width;
@@ -1779,7 +1783,7 @@ namespace MovieStudio.Interop.VideoPreview
             ItemId = itemId;
         }
 
-        public string ItemId { get; private set; }
+        internal string ItemId { get; private set; }
     }
 
     public class SetShaderParameterCommand : PreviewCommand

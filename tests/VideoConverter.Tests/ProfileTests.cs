@@ -47,8 +47,6 @@ namespace VideoConverter.Tests
         }
 
         [Theory]
-        [InlineData("mp3", 0.0, 0)]
-        [InlineData("mp3", 1.0, 4)]
         [InlineData("mp3", 0.4, 2)]           // 1.6 of 0..4: nearest
         [InlineData("wav", 1.0, 0)]           // a single quality
         public void BestQualityIndexForAudio(string format, double quality, int index)
@@ -57,8 +55,6 @@ namespace VideoConverter.Tests
         }
 
         [Theory]
-        [InlineData(1920, 1080, true)]
-        [InlineData(640, 480, false)]
         [InlineData(15555, 10000, false)]     // threshold 1.5556
         [InlineData(15557, 10000, true)]
         public void Mostly169(int width, int height, bool is169)

@@ -49,9 +49,12 @@ namespace VideoConverter.Controls.Dialog
             }
         }
 
+        /// <summary>
+        /// Modal, so no second job starts while this one runs; HideWindow ends it.
+        /// </summary>
         public void ShowWindow()
         {
-            Show();
+            ShowDialog();
         }
 
         /// <summary>
