@@ -332,9 +332,9 @@ namespace VideoConverter
             }
 
 
-            // Estimates are recomputed only on Add. Removing an item leaves the others' estimates
-            // unchanged, which matters in single-file mode where the sum of durations is used.
-            if (e == null || e.Action != System.Collections.Specialized.NotifyCollectionChangedAction.Add)
+            // Estimates are recomputed on Add and Remove, as single-file mode sums the durations.
+            if (e == null || (e.Action != System.Collections.Specialized.NotifyCollectionChangedAction.Add &&
+                              e.Action != System.Collections.Specialized.NotifyCollectionChangedAction.Remove))
             {
                 return;
             }
@@ -1073,19 +1073,21 @@ namespace VideoConverter
                 var targetFrameRateNum = 0;
                 var targetFrameRateDen = 0;
 
-                // When merging, the first item's resolution and frame rate define the output for
-                // all items.
+                // When merging, the largest resolution among the items picks the profile, as the
+                // conversion does, and the first item's frame rate is used for all items.
                 if (bIsCreateSingle)
                 {
                     if (m_movieItems.Any())
                     {
-                        Utils.GetTargetResolution(mediaFormat, profile, m_movieItems[0].SquarePixelWidth, m_movieItems[0].SquarePixelHeight, out targetWidth, out targetHeight);
+                        int maxWidth, maxHeight;
+                        Utils.GetMaxResolutionForMovieItems(m_movieItems, out maxWidth, out maxHeight);
+                        Utils.GetTargetResolution(mediaFormat, profile, maxWidth, maxHeight, out targetWidth, out targetHeight);
                         if (profile == null)
                         {
-                            profile = mediaFormat.GetProfile(Utils.GetBestProfileIndexForResolution(mediaFormat, m_movieItems[0].SquarePixelWidth, m_movieItems[0].SquarePixelHeight));
+                            profile = mediaFormat.GetProfile(Utils.GetBestProfileIndexForResolution(mediaFormat, maxWidth, maxHeight));
                         }
 
-                        // If no profile matches the first item, no estimates are updated at all.
+                        // If no profile matches, no estimates are updated at all.
                         if (profile == null)
                             return;
 
@@ -1105,16 +1107,17 @@ namespace VideoConverter
                     }
                     else
                     {
+                        // Without a chosen profile, each item gets the best one for its own
+                        // resolution, as its conversion does.
+                        if (formatProfile == null)
+                        {
+                            profile?.Dispose();
+                            profile = mediaFormat.GetProfile(Utils.GetBestProfileIndexForResolution(mediaFormat, movieItem.SquarePixelWidth, movieItem.SquarePixelHeight));
+                        }
+
                         Utils.GetTargetResolution(mediaFormat, profile, movieItem.SquarePixelWidth, movieItem.SquarePixelHeight, out targetWidth, out targetHeight);
                         movieItem.ConvertedResolution = targetWidth + " x " + targetHeight;
                         movieItem.ConvertedAudioBitrate = null;
-
-                        // Once a profile has been looked up for one item, it is reused for the
-                        // items after it.
-                        if (profile == null)
-                        {
-                            profile = mediaFormat.GetProfile(Utils.GetBestProfileIndexForResolution(mediaFormat, movieItem.SquarePixelWidth, movieItem.SquarePixelHeight));
-                        }
 
                         summedDuration = movieItem.Duration;
                         targetFrameRateNum = movieItem.FrameRateNum;
@@ -1143,7 +1146,7 @@ namespace VideoConverter
                     }
                 }
 
-                // The single profile used in this branch is disposed once, after all items.
+                // The last profile used in this branch is disposed after all items.
                 profile?.Dispose();
             }
         }
@@ -1427,9 +1430,10 @@ namespace VideoConverter
             item.Gamma = VideoCorrection.CorrectionData.Gamma;
             item.Sharpness = VideoCorrection.CorrectionData.Sharpness;
             item.Contrast = VideoCorrection.CorrectionData.Contrast;
-            item.Rotation = VideoCorrection.CorrectionData.Rotation;
             item.IsMirrorH = VideoCorrection.CorrectionData.IsMirrorH;
             item.IsMirrorV = VideoCorrection.CorrectionData.IsMirrorV;
+            // Set after the mirror flags, since its setter rebuilds the picture from them.
+            item.Rotation = VideoCorrection.CorrectionData.Rotation;
             item.IsConverted = false;
         }
 

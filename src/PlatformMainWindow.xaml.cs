@@ -641,7 +641,6 @@ namespace VideoConverter
         {
             StoreWindowCoordinates();
             ((MainPage)AppInfo.Instance.MainPage).Deinit();
-            AppInfo.Instance.MsbObject = null;
             AppInfo.Instance.ThemeManager = null;
             AppInfo.Instance.ProfileManager = null;
         }

@@ -201,16 +201,13 @@ namespace VideoConverter
 
                 if (IsUpdate)
                 {
-                    // Files from the folder above the base path are copied into the user profile
-                    // folder only when missing, so existing user copies are never overwritten.
+                    // Files from the folder above the base path replace those in the user profile
+                    // folder, so the formats read below are the downloaded set.
                     string[] sourceProfiles = Directory.GetFiles(Pathes.UriToNativePath(AppInfo.Instance.GetBasePathReal().ParentFolderURI));
                     foreach (string sourceFile in sourceProfiles)
                     {
                         string userFile = Path.Combine(Pathes.UriToNativePath(AppInfo.Instance.ProfileUserPath), Path.GetFileName(sourceFile));
-                        if (!File.Exists(userFile))
-                        {
-                            File.Copy(sourceFile, userFile);
-                        }
+                        File.Copy(sourceFile, userFile, true);
                     }
                 }
             }

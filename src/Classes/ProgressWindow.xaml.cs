@@ -142,17 +142,17 @@ namespace VideoConverter.Classes
                     bool bDeleteFolder = false;
                     // With no target, a temporary folder is created and marked for deletion once
                     // this item is done.
-                    if (m_targetUri == null)
+                    Peru.Uri targetUri = m_targetUri;
+                    if (targetUri == null)
                     {
                         bDeleteFolder = true;
-                        m_targetUri = Peru.System.CreateTempFolder("ash", "msb");
+                        targetUri = Peru.System.CreateTempFolder("ash", "msb");
                     }
 
                     string output;
-                    bResult = progress.Convert(m_profile, m_targetUri, out output);
-                    // The target is replaced with the converted file's path, so the upload below
-                    // sends that file. The field is shared by all parallel iterations.
-                    m_targetUri = new Peru.Uri(output);
+                    bResult = progress.Convert(m_profile, targetUri, out output);
+                    // Each parallel item uploads its own converted file.
+                    var outputUri = new Peru.Uri(output);
 
                     if (bResult)
                     {
@@ -162,11 +162,11 @@ namespace VideoConverter.Classes
                         // converts without uploading.
                         if (m_portal.Equals("youtube"))
                         {
-                            DoYoutubeUpload(ref bResult, progress);
+                            DoYoutubeUpload(ref bResult, progress, outputUri);
                         }
                         else if (m_portal.Equals("dailymotion"))
                         {
-                            DoDailymotionUpload(ref bResult, progress);
+                            DoDailymotionUpload(ref bResult, progress, outputUri);
                         }
 
                     }
@@ -176,7 +176,7 @@ namespace VideoConverter.Classes
                     {
                         // The whole folder holding the output is removed, including the uploaded
                         // file.
-                        Peru.System.DeleteNonEmptyFolder(m_targetUri.FolderURI);
+                        Peru.System.DeleteNonEmptyFolder(outputUri.FolderURI);
                     }
 
                     // RunFinish runs on the UI thread because it touches bound state.
@@ -220,7 +220,7 @@ namespace VideoConverter.Classes
             return bResult;
         }
 
-        private void DoYoutubeUpload(ref bool bResult, IProgressBaseItem progress)
+        private void DoYoutubeUpload(ref bool bResult, IProgressBaseItem progress, Peru.Uri videoUri)
         {
             // A portal name that does not map to a YouTube portal throws, which ends the parallel
             // loop with an AggregateException.
@@ -258,14 +258,14 @@ namespace VideoConverter.Classes
             {
                 var DefaultTags = new List<string> { Allezo.ApplicationName };
 
-                m_uploadedVideo = (portal as Portal.Youtube.Youtube).uploadVideo(m_targetUri, progress.Label, "", DefaultTags);
+                m_uploadedVideo = (portal as Portal.Youtube.Youtube).uploadVideo(videoUri, progress.Label, "", DefaultTags);
 
                 // A failed login leaves bResult as the conversion result.
                 bResult = (m_uploadedVideo != null);
             }
         }
 
-        private void DoDailymotionUpload(ref bool bResult, IProgressBaseItem progress)
+        private void DoDailymotionUpload(ref bool bResult, IProgressBaseItem progress, Peru.Uri videoUri)
         {
             var portal = Portal.PortalManager.CreatePortalByName(m_portal) as Portal.Dailymotion.Dailymotion;
 
@@ -294,9 +294,7 @@ namespace VideoConverter.Classes
 
             if (bLoginSuccessful)
             {
-                // The upload target is the shared field, which another parallel item may have
-                // changed.
-                bResult = portal.uploadVideo(m_targetUri, progress.Label, "");
+                bResult = portal.uploadVideo(videoUri, progress.Label, "");
             }
         }
 
@@ -346,6 +344,14 @@ namespace VideoConverter.Classes
             m_progressList  = progressList;
             m_targetUri     = targetUri;
             m_nSelectedAudioQuality = nSelectedAudioQuality;
+
+            // A chosen profile is stored at full quality; its rows encode at the slider's, as
+            // the estimates do.
+            if (profile != null)
+            {
+                profile = new FormatProfile(profile.OriginalText, profile.TranslatedText, profile.IconName, profile.ProfileIndex, fQuality,
+                                            profile.ProfileType);
+            }
 
             if (bMergeMovies)
             {

@@ -91,7 +91,7 @@ namespace VideoConverter.Tests
             NewProject(merge, profile, TestData.Movie("small", 10, 640, 360), TestData.Movie("large", 20, 1280, 720));
 
             Assert.Equal(rowProfiles, m_rows.Select(r => r.Profile.ProfileIndex));
-            Assert.All(m_rows, r => Assert.Equal(profile != null ? 1 : Quality, r.Profile.Quality));
+            Assert.All(m_rows, r => Assert.Equal(Quality, r.Profile.Quality));   // the slider's, a given profile's too
             Assert.Equal(30, m_rows.Sum(r => r.ItemDuration));
         }
 
