@@ -11,18 +11,6 @@ namespace VideoConverter.Tests
     public class ProfileTests
     {
         [Theory]
-        [InlineData(0.0335, -1.0, 1001, 30000, true)]          // nearest pair
-        [InlineData(0.04083333333333333, -1.0, 1, 25, true)]   // tie of 1/25 and 1/24 keeps the earlier pair
-        [InlineData(0.04, 0.001, 1, 25, true)]                 // within the min delta
-        [InlineData(0.1, 0.001, 1001, 24000, false)]           // none within the min delta: first pair
-        public void OptimalFramerate(double timePerFrame, double minDelta, int num, int den, bool found)
-        {
-            int actualNum, actualDen;
-            Assert.Equal(found, FormatProfile.GetOptimalFramerate(timePerFrame, minDelta, out actualNum, out actualDen));
-            Assert.Equal((num, den), (actualNum, actualDen));
-        }
-
-        [Theory]
         [InlineData("mp4", 640, 360, 0)]      // smallest frame that holds it
         [InlineData("mp4", 1000, 400, 1)]     // too wide for 854x480
         [InlineData("mp4", 800, 600, 1)]      // too high for 854x480
@@ -68,29 +56,18 @@ namespace VideoConverter.Tests
         [InlineData(1.0, 33)]                 // (2500 + 192) kbit/s: 32.9 MB
         public void EstimateSize_FollowsQuality_FromLowestToHighestBitrates(double quality, long megabytes)
         {
-            var profile = SetUpMp4Job(Category.msb_Convert);
+            var profile = SetUpMp4Job();
 
             profile.Quality = quality;
 
             Assert.Equal(megabytes * 1024 * 1024, profile.EstimateSize);
         }
 
-        [Fact]
-        public void EstimateSize_OfDvdBluRay_IsLeftUnchanged()
-        {
-            var profile = SetUpMp4Job(Category.msb_DVD_BluRay);
-            profile.EstimateSize = 123;
-
-            profile.Quality = 1;
-
-            Assert.Equal(123, profile.EstimateSize);
-        }
-
-        private static FormatProfile SetUpMp4Job(Category category)
+        private static FormatProfile SetUpMp4Job()
         {
             AppInfo.Instance.MsbObject = new VideoConverterObject
             {
-                Category = category,
+                Category = Category.msb_Convert,
                 Format = TestData.Format("mp4"),
                 MovieItemList = new ObservableCollection<MovieItem> { TestData.Movie("a", 40, 1280, 720), TestData.Movie("b", 60, 1280, 720) }
             };

@@ -50,6 +50,24 @@ namespace VideoConverter.Tests
             return folder;
         }
 
+        /// <summary>
+        /// Runs action with the local application data (XDG_DATA_HOME on Linux) in folder, then deletes folder.
+        /// </summary>
+        public static void WithLocalAppData(string folder, Action action)
+        {
+            string saved = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", saved);
+                Directory.Delete(folder, true);
+            }
+        }
+
         public static string Run(string program, string arguments)
         {
             var info = new ProcessStartInfo(program, arguments) { RedirectStandardOutput = true, RedirectStandardError = true };
