@@ -74,11 +74,11 @@ namespace MovieStudio.Interop
         private const uint ES_SYSTEM_REQUIRED = 0x00000001;
         private const uint ES_DISPLAY_REQUIRED = 0x00000002;
 
-        // formats ffmpeg reads; only files with a video stream load as movies
+        // formats ffmpeg reads with a duration (raw .m2v has none); only files with a video stream load as movies
         private static readonly string[] s_movieExtensions =
         {
             ".mp4", ".m4v", ".mov", ".avi", ".mkv", ".webm", ".wmv", ".asf", ".flv", ".mpg", ".mpeg",
-            ".m2v", ".vob", ".ts", ".mts", ".m2ts", ".3gp", ".3g2", ".ogv", ".dv", ".mxf", ".gif"
+            ".vob", ".ts", ".mts", ".m2ts", ".3gp", ".3g2", ".ogv", ".dv", ".mxf", ".gif"
         };
         private static readonly string[] s_imageExtensions =
         {
@@ -1313,7 +1313,7 @@ namespace MovieStudio.Interop.Video
         public int Height { get; private set; }
 
         /// <summary>
-        /// Seconds.
+        /// Seconds of the video stream, else of the container (the sound can run longer).
         /// </summary>
         public double Duration { get; private set; }
 
@@ -1391,7 +1391,15 @@ namespace MovieStudio.Interop.Video
             FrameRateNum = rateNum;
             FrameRateDen = rateDen;
 
-            Duration = probe.Duration;
+            double videoDuration = probe.StreamNumber(index, "duration");
+            // Matroska keeps a stream's length only in a tag, e.g. "00:00:01.023000000" (TimeSpan reads 7 decimals)
+            string tag = probe.Stream(index, "tags.DURATION");
+            TimeSpan tagged;
+            if (videoDuration <= 0 && tag != null && TimeSpan.TryParse(tag.Substring(0, Math.Min(tag.Length, 16)), CultureInfo.InvariantCulture, out tagged))
+            {
+                videoDuration = tagged.TotalSeconds;
+            }
+            Duration = videoDuration > 0 ? videoDuration : probe.Duration;
             m_fTime = 0;
             m_bOpened = true;
         }
@@ -1416,13 +1424,17 @@ namespace MovieStudio.Interop.Video
             {
                 return null;
             }
-            string arguments = "-v error -nostdin" + (bAccurate ? "" : " -noaccurate_seek") +
-                               " -ss " + MediaTools.Number(m_fTime) +
-                               " -i " + MediaTools.Quote(Peru.Pathes.UriToNativePath(m_file)) +
-                               " -frames:v 1 -vf scale=" + Width + ":" + Height + " -f rawvideo -pix_fmt bgra -";
+            string seek = " -ss " + MediaTools.Number(m_fTime);
+            string input = " -i " + MediaTools.Quote(Peru.Pathes.UriToNativePath(m_file));
+            string output = " -frames:v 1 -vf scale=" + Width + ":" + Height + " -f rawvideo -pix_fmt bgra -";
             int exitCode;
             string errors;
-            byte[] pixels = MediaTools.Run(MediaTools.FFmpeg, arguments, out exitCode, out errors);
+            byte[] pixels = MediaTools.Run(MediaTools.FFmpeg, "-v error -nostdin" + (bAccurate ? "" : " -noaccurate_seek") + seek + input + output, out exitCode, out errors);
+            // seeking the input can give no frame (e.g. a .ts with few key frames); decoding up to the time does
+            if (pixels != null && exitCode == 0 && pixels.Length == 0)
+            {
+                pixels = MediaTools.Run(MediaTools.FFmpeg, "-v error -nostdin" + input + seek + output, out exitCode, out errors);
+            }
             m_fTime += (double)FrameRateDen / FrameRateNum;
             if (pixels == null || exitCode != 0 || pixels.Length != Width * Height * 4)
             {
