@@ -31,8 +31,7 @@ namespace Ash_Inet
             Shutdown = 1
         }
 
-        private const int MenuItemRegister = 1;
-        private const int MenuItemWebsite = 2;
+        internal const int MenuItemRegister = 1;
         // the main window sends this report itself
         private const int MenuItemProblemReport = 17;
 
@@ -167,8 +166,6 @@ namespace Ash_Inet
             {
                 case MenuItemRegister:
                     return Lang._("Ash_Inet.Menu.Register", "Register...");
-                case MenuItemWebsite:
-                    return Lang._("Ash_Inet.Menu.Website", "Visit the website");
                 default:
                     return Lang._("Ash_Inet.Menu.ProblemReport", "Send problem report");
             }
@@ -176,7 +173,6 @@ namespace Ash_Inet
 
         /// <summary>
         /// Registering can't be done (the licence server always refuses), which the user is told.
-        /// The first commit names no website address, so the website item opens nothing.
         /// No item answers Shutdown.
         /// </summary>
         public static AinetResult ainet_ProcessMenuItem(IntPtr hwnd, int itemId)
@@ -194,7 +190,7 @@ namespace Ash_Inet
             switch (type)
             {
                 case AinetMenuType.Company:
-                    return new[] { MenuItemRegister, MenuItemWebsite };
+                    return new[] { MenuItemRegister };
                 case AinetMenuType.Help:
                     return new[] { MenuItemProblemReport };
                 default:
