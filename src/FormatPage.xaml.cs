@@ -164,7 +164,14 @@ namespace VideoConverter
                 mediaFormat = new MediaFormat(rawFormatObject);
             }
 
-            if (mediaFormat.Favorite)
+            bool bFavorite = mediaFormat.Favorite;
+            // The profile was fetched for this check alone.
+            if (mediaFormat.Profile != null)
+            {
+                mediaFormat.Profile.Dispose();
+            }
+
+            if (bFavorite)
             {
                 ProfileTypeListBox.SelectedItem = m_profileTypeList[0];
                 return;

@@ -29,6 +29,8 @@ namespace VideoConverter
 
         private void HandleClose(bool bFormatSelected)
         {
+            // The handler can activate another window; that must not report this one again.
+            Deactivated -= FormatSelectionWindow_Deactivated;
             m_closedHandler(bFormatSelected);
             Close();
         }

@@ -90,10 +90,11 @@ namespace VideoConverter.Classes
             {
                 try
                 {
-                    Profile vcProfile = format.GetProfile(profileIndex);
-                    profileControl.AddProfile(vcProfile.Text, vcProfile.TranslatedText,
-                                              vcProfile.IconName, profileIndex, vcProfile.ProfileType);
-                    vcProfile.Dispose();
+                    using (Profile vcProfile = format.GetProfile(profileIndex))
+                    {
+                        profileControl.AddProfile(vcProfile.Text, vcProfile.TranslatedText,
+                                                  vcProfile.IconName, profileIndex, vcProfile.ProfileType);
+                    }
                 }
                 catch (Exception)
                 {

@@ -57,7 +57,7 @@ namespace VideoConverter.Classes
 
         #region Properties
 
-        public double Progress
+        public virtual double Progress
         {
             get { return m_progress; }
             set

@@ -63,11 +63,7 @@ namespace VideoConverter.Classes
                 this.OnPropertyChanged("Progress");
             }
 
-            /// <summary>
-            /// This hides the base Progress rather than overriding it, so the blend is only seen
-            /// through a reference typed as UploadItem.
-            /// </summary>
-            public new double Progress
+            public override double Progress
             {
                 // The displayed value is an even split between conversion and upload. Example:
                 // conversion 1.0 and upload 0.4 give 0.5 + 0.2 = 0.7.
@@ -195,7 +191,36 @@ namespace VideoConverter.Classes
                         break;
                     }
 
-                    bResult = progress.Convert(m_profile, m_targetUri);
+                    bool bDeleteFolder = false;
+                    Peru.Uri targetUri = m_targetUri;
+                    if (targetUri == null)
+                    {
+                        bDeleteFolder = true;
+                        targetUri = Peru.System.CreateTempFolder("ash", "msb");
+                    }
+
+                    string output;
+                    bResult = progress.Convert(m_profile, targetUri, out output);
+                    var outputUri = new Peru.Uri(output);
+
+                    if (bResult)
+                    {
+                        progress.Phase = VideoConverter.Enumerations.EncoderPhases.EncoderPhase.Uploading;
+
+                        if (m_portal.Equals("youtube"))
+                        {
+                            DoYoutubeUpload(ref bResult, progress, outputUri);
+                        }
+                        else if (m_portal.Equals("dailymotion"))
+                        {
+                            DoDailymotionUpload(ref bResult, progress, outputUri);
+                        }
+                    }
+
+                    if (bDeleteFolder)
+                    {
+                        Peru.System.DeleteNonEmptyFolder(outputUri.FolderURI);
+                    }
 
                     // The loop variable is copied so the dispatched lambda keeps this iteration's
                     // item.
